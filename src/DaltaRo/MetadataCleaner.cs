@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using CECommon.Structures;
+using MelbeTor.Structures;
 using CECommon;
 using CECommon.Interfaces;
 using System.Runtime;

@@ -17,7 +17,6 @@ using System.Drawing;
 using DaltaRo.Helpers;
 using MelbeTor;
 using DaltaRo.Settings;
-using Aspose.Pdf.Forms;
 using Aspose.Pdf.Annotations;
 
 namespace DaltaRo.MetadataCleaners
@@ -33,7 +32,7 @@ namespace DaltaRo.MetadataCleaners
         /// image cleaning is skipped entirely. Otherwise only pages that have a listed entry are
         /// visited.
         /// </summary>
-        public (int code, ConcurrentBag<string> log, string outputFilename) Clean(string inputPdfPath, string outputFile, string userFileName, bool isCleanPartial, MetadataCleaningSettings settings, List<string> removalPatterns, List<string> exclusionPatterns, List<PdfImageMetadata> imagesToRemove = null)
+        public (int PageCount, ConcurrentBag<string> RemovedFieldsBag, string outputFilename) Clean(string inputPdfPath, string outputFile, string userFileName, bool isCleanPartial, MetadataCleaningSettings settings, List<string> removalPatterns, List<string> exclusionPatterns, List<PdfImageMetadata> imagesToRemove = null)
         {
             var outputFilename = outputFile;
             var log = new ConcurrentBag<string>();

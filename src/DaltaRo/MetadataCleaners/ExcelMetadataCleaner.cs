@@ -16,7 +16,7 @@ namespace DaltaRo.MetadataCleaners
     /// </summary>
     internal class ExcelMetadataCleaner
     {
-        public (int code, ConcurrentBag<string> log) Clean(string filePath, string outputPath, MetadataCleaningSettings settings, List<string> removalPatterns, List<string> exclusionPatterns)
+        public (int PageCount, ConcurrentBag<string> RemovedFieldsBag) Clean(string filePath, string outputPath, MetadataCleaningSettings settings, List<string> removalPatterns, List<string> exclusionPatterns)
         {
             var log = new ConcurrentBag<string>();
             try

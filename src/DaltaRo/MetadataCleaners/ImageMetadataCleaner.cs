@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using MetadataExtractor;
 using MelbeTor.Structures;
-using Aspose.Imaging.FileFormats.Tiff;
+using CECommon.Structures;
 using DaltaRo.Helpers;
 using DaltaRo.Settings;
 

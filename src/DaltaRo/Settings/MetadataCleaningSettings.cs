@@ -1,5 +1,4 @@
 using ValriNorExtraction.Settings;
-using ValriNorExtraction.Settings.ExtractionTypes;
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Settings;

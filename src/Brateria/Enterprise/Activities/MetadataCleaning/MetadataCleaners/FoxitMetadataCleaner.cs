@@ -28,7 +28,7 @@ namespace Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners {
                     doc.Load(null);
                     pages = doc.GetPageCount();
                     CleanAnnotations(doc, settings);
-                    using (Metadata metadata = new Metadata(doc)) {
+                    using (foxit.pdf.Metadata metadata = new foxit.pdf.Metadata(doc)) {
                         // The producer, keywords and custom properties are only rewritten when the
                         // document already has metadata.
                         if (!metadata.IsEmpty()) {

@@ -1,0 +1,335 @@
+// Stand-in shared by the Aspose.Cells, Aspose.Words and Aspose.Slides stand-ins (Aspose's office libraries need a
+// paid licence and are not served): one small reader and writer of a document's built-in and custom properties and
+// of the page or slide count the file stores. Office Open XML (core, extended and custom properties parts) and the
+// older binary formats (summary and document summary property sets) go through NPOI; OpenDocument files through
+// their meta.xml; RTF through its \info group and user properties; CSV has no properties and is written back as it
+// was. Only properties whose value was changed are written; everything else in the file is written back unchanged.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using NPOI;
+using NPOI.HPSF;
+using NPOI.OpenXml4Net.OPC;
+using NPOI.POIFS.FileSystem;
+
+namespace Aspose.Cells.Properties
+{
+    public class DocumentProperty
+    {
+        internal DocumentProperty(string name, object value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; }
+        public object Value { get; }
+    }
+
+    public class BuiltInDocumentPropertyCollection
+    {
+        internal readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+
+        private string Get(string name) => Values.TryGetValue(name, out var value) ? value : null;
+
+        public string Title { get => Get(nameof(Title)); set => Values[nameof(Title)] = value; }
+        public string Author { get => Get(nameof(Author)); set => Values[nameof(Author)] = value; }
+        public string LastSavedBy { get => Get(nameof(LastSavedBy)); set => Values[nameof(LastSavedBy)] = value; }
+        public string Subject { get => Get(nameof(Subject)); set => Values[nameof(Subject)] = value; }
+        public string Keywords { get => Get(nameof(Keywords)); set => Values[nameof(Keywords)] = value; }
+        public string Category { get => Get(nameof(Category)); set => Values[nameof(Category)] = value; }
+        public string Comments { get => Get(nameof(Comments)); set => Values[nameof(Comments)] = value; }
+        public string Company { get => Get(nameof(Company)); set => Values[nameof(Company)] = value; }
+        public string Manager { get => Get(nameof(Manager)); set => Values[nameof(Manager)] = value; }
+    }
+
+    public class CustomDocumentPropertyCollection : IEnumerable<DocumentProperty>
+    {
+        internal readonly List<DocumentProperty> Items = new List<DocumentProperty>();
+        internal readonly HashSet<string> Removed = new HashSet<string>();
+
+        public void Remove(string name)
+        {
+            Items.RemoveAll(p => p.Name == name);
+            Removed.Add(name);
+        }
+
+        public void Clear()
+        {
+            foreach (var property in Items.ToList())
+            {
+                Remove(property.Name);
+            }
+        }
+
+        public IEnumerator<DocumentProperty> GetEnumerator() => Items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class OfficeDocument : IDisposable
+    {
+        private readonly string path;
+        private readonly string extension;
+        private readonly Dictionary<string, string> loaded;
+        private string outputPath;
+        protected int StoredPageCount;
+
+        protected OfficeDocument(string path)
+        {
+            this.path = path;
+            extension = Path.GetExtension(path).ToLower();
+            Process();
+            loaded = new Dictionary<string, string>(BuiltInDocumentProperties.Values);
+        }
+
+        public BuiltInDocumentPropertyCollection BuiltInDocumentProperties { get; } = new BuiltInDocumentPropertyCollection();
+
+        public CustomDocumentPropertyCollection CustomDocumentProperties { get; } = new CustomDocumentPropertyCollection();
+
+        public void Save(string outputPath)
+        {
+            this.outputPath = outputPath;
+            Process();
+        }
+
+        public void Dispose()
+        {
+        }
+
+        /// <summary>
+        /// Reads the file's properties when opening, and writes the changed ones to outputPath when saving.
+        /// </summary>
+        private void Process()
+        {
+            switch (extension)
+            {
+                case ".docx":
+                case ".xlsx":
+                case ".pptx":
+                    OfficeOpenXml();
+                    break;
+                case ".doc":
+                case ".xls":
+                case ".ppt":
+                    Binary();
+                    break;
+                case ".odt":
+                case ".ods":
+                case ".odp":
+                    OpenDocument();
+                    break;
+                case ".rtf":
+                    Rtf();
+                    break;
+                default:
+                    if (outputPath != null)
+                    {
+                        File.Copy(path, outputPath, true);
+                    }
+                    break;
+            }
+        }
+
+        private void Property(string name, Func<string> read, Action<string> write)
+        {
+            if (outputPath == null)
+            {
+                BuiltInDocumentProperties.Values[name] = read();
+            }
+            else if (BuiltInDocumentProperties.Values[name] != loaded[name])
+            {
+                write(BuiltInDocumentProperties.Values[name]);
+            }
+        }
+
+        private void OfficeOpenXml()
+        {
+            var package = OPCPackage.Open(new MemoryStream(File.ReadAllBytes(path)));
+            var properties = new POIXMLProperties(package);
+            var core = properties.CoreProperties;
+            var extended = properties.ExtendedProperties.GetUnderlyingProperties();
+            Property("Title", () => core.Title, v => core.Title = v);
+            Property("Author", () => core.Creator, v => core.Creator = v);
+            Property("LastSavedBy", () => core.LastModifiedByUser, v => core.LastModifiedByUser = v);
+            Property("Subject", () => core.Subject, v => core.Subject = v);
+            Property("Keywords", () => core.Keywords, v => core.Keywords = v);
+            Property("Category", () => core.Category, v => core.Category = v);
+            Property("Comments", () => core.Description, v => core.Description = v);
+            Property("Company", () => extended.Company, v => extended.Company = v);
+            Property("Manager", () => extended.Manager, v => extended.Manager = v);
+            StoredPageCount = extension == ".pptx" ? extended.Slides : extended.Pages;
+
+            var custom = properties.CustomProperties.GetUnderlyingProperties().GetPropertyList();
+            if (outputPath == null)
+            {
+                CustomDocumentProperties.Items.AddRange(custom.Select(p => new DocumentProperty(p.name, p.Item)));
+                return;
+            }
+            custom.RemoveAll(p => CustomDocumentProperties.Removed.Contains(p.name));
+            properties.Commit();
+            using var output = File.Create(outputPath);
+            package.Save(output);
+        }
+
+        private void Binary()
+        {
+            using var input = File.OpenRead(path);
+            var document = new HPSFPropertiesOnlyDocument(new POIFSFileSystem(input));
+            var summary = document.SummaryInformation;
+            var documentSummary = document.DocumentSummaryInformation;
+            Property("Title", () => summary?.Title, v => summary.Title = v);
+            Property("Author", () => summary?.Author, v => summary.Author = v);
+            Property("LastSavedBy", () => summary?.LastAuthor, v => summary.LastAuthor = v);
+            Property("Subject", () => summary?.Subject, v => summary.Subject = v);
+            Property("Keywords", () => summary?.Keywords, v => summary.Keywords = v);
+            Property("Comments", () => summary?.Comments, v => summary.Comments = v);
+            Property("Category", () => documentSummary?.Category, v => documentSummary.Category = v);
+            Property("Company", () => documentSummary?.Company, v => documentSummary.Company = v);
+            Property("Manager", () => documentSummary?.Manager, v => documentSummary.Manager = v);
+            StoredPageCount = (extension == ".ppt" ? documentSummary?.SlideCount : summary?.PageCount) ?? 0;
+
+            var custom = documentSummary?.CustomProperties;
+            if (outputPath == null)
+            {
+                foreach (string name in custom?.NameSet() ?? new List<string>())
+                {
+                    CustomDocumentProperties.Items.Add(new DocumentProperty(name, custom[name]));
+                }
+                return;
+            }
+            if (custom != null)
+            {
+                foreach (var name in CustomDocumentProperties.Removed)
+                {
+                    custom.Remove(name);
+                }
+                documentSummary.CustomProperties = custom;
+            }
+            using var output = File.Create(outputPath);
+            document.Write(output);
+        }
+
+        private void OpenDocument()
+        {
+            if (outputPath != null)
+            {
+                File.Copy(path, outputPath, true);
+            }
+            using var zip = ZipFile.Open(outputPath ?? path, outputPath == null ? ZipArchiveMode.Read : ZipArchiveMode.Update);
+            var entry = zip.GetEntry("meta.xml");
+            if (entry == null)
+            {
+                return;
+            }
+            XDocument xml;
+            using (var stream = entry.Open())
+            {
+                xml = XDocument.Load(stream);
+            }
+            XNamespace office = "urn:oasis:names:tc:opendocument:xmlns:office:1.0";
+            XNamespace meta = "urn:oasis:names:tc:opendocument:xmlns:meta:1.0";
+            XNamespace dc = "http://purl.org/dc/elements/1.1/";
+            var root = xml.Root.Element(office + "meta");
+
+            void Element(string name, XName element) => Property(name, () => root.Element(element)?.Value, v => root.Element(element).Value = v);
+            Element("Title", dc + "title");
+            Element("Author", meta + "initial-creator");
+            Element("LastSavedBy", dc + "creator");
+            Element("Subject", dc + "subject");
+            Element("Comments", dc + "description");
+            Property("Keywords", () => root.Elements(meta + "keyword").Any() ? string.Join(", ", root.Elements(meta + "keyword").Select(k => k.Value)) : null, v =>
+            {
+                root.Elements(meta + "keyword").Remove();
+                if (v != "")
+                {
+                    root.Add(new XElement(meta + "keyword", v));
+                }
+            });
+            StoredPageCount = (int?)root.Element(meta + "document-statistic")?.Attribute(meta + "page-count") ?? 0;
+
+            var custom = root.Elements(meta + "user-defined");
+            if (outputPath == null)
+            {
+                CustomDocumentProperties.Items.AddRange(custom.Select(p => new DocumentProperty((string)p.Attribute(meta + "name"), p.Value)));
+                return;
+            }
+            custom.Where(p => CustomDocumentProperties.Removed.Contains((string)p.Attribute(meta + "name"))).Remove();
+            entry.Delete();
+            using var output = zip.CreateEntry("meta.xml").Open();
+            xml.Save(output);
+        }
+
+        private void Rtf()
+        {
+            var text = File.ReadAllText(path, Encoding.Latin1);
+
+            void Group(string name, string keyword)
+            {
+                var group = new Regex(@"(?<=\{\\" + keyword + @" ?)(?:\\[\\{}]|[^\\{}])*(?=\})");
+                Property(name, () => group.Match(text) is { Success: true } m ? Regex.Replace(m.Value, @"\\([\\{}])", "$1") : null,
+                    v => text = group.Replace(text, Regex.Replace(v, @"[\\{}]", @"\$0").Replace("$", "$$"), 1));
+            }
+            Group("Title", "title");
+            Group("Author", "author");
+            Group("LastSavedBy", "operator");
+            Group("Subject", "subject");
+            Group("Keywords", "keywords");
+            Group("Comments", "doccomm");
+            Group("Category", "category");
+            Group("Company", "company");
+            Group("Manager", "manager");
+            var pages = Regex.Match(text, @"\\nofpages(\d+)");
+            StoredPageCount = pages.Success ? int.Parse(pages.Groups[1].Value) : 0;
+
+            var custom = new Regex(@"\{\\propname (?<name>[^}]*)\}\\proptype\d+\{\\staticval ?(?<value>[^}]*)\}");
+            if (outputPath == null)
+            {
+                CustomDocumentProperties.Items.AddRange(custom.Matches(text).Select(m => new DocumentProperty(m.Groups["name"].Value, m.Groups["value"].Value)));
+                return;
+            }
+            text = custom.Replace(text, m => CustomDocumentProperties.Removed.Contains(m.Groups["name"].Value) ? "" : m.Value);
+            File.WriteAllText(outputPath, text, Encoding.Latin1);
+        }
+    }
+}
+
+namespace Aspose.Cells
+{
+    public class Workbook : Properties.OfficeDocument
+    {
+        public Workbook(string path) : base(path)
+        {
+        }
+    }
+}
+
+namespace Aspose.Words
+{
+    public class Document : Aspose.Cells.Properties.OfficeDocument
+    {
+        public Document(string path) : base(path)
+        {
+        }
+
+        public int PageCount => StoredPageCount;
+    }
+}
+
+namespace Aspose.Slides
+{
+    public class Presentation : Aspose.Cells.Properties.OfficeDocument
+    {
+        public Presentation(string path) : base(path)
+        {
+        }
+
+        public int SlideCount => StoredPageCount;
+    }
+}
