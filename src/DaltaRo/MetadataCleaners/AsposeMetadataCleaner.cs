@@ -83,11 +83,10 @@ namespace DaltaRo.MetadataCleaners
                             {
                                 if (imagesToRemove == null || imagesToRemove.Any(p => p.PageNumber == pageNumber))
                                 {
-                                    // Passing null here makes CleanImageMetadata inspect every
-                                    // image on the page instead of matching by index. As a result,
-                                    // the IsReplaced flags on imagesToRemove entries are never set
-                                    // from this call.
-                                    CleanImageMetadata(page, null);
+                                    // A null list makes CleanImageMetadata inspect every image on
+                                    // the page; a list is matched by index and its IsReplaced flags
+                                    // are set.
+                                    CleanImageMetadata(page, imagesToRemove);
                                 }
                             }
                         }
