@@ -15,8 +15,8 @@ namespace DaltaRo.MetadataCleaners
     internal class ImageMetadataCleaner
     {
         /// <summary>
-        /// Always returns 1. The output file is written only when metadata was found. The author
-        /// and property lists gathered here are not returned.
+        /// Always returns 1. When no metadata was found, the file is copied to the output as it is.
+        /// The author and property lists gathered here are not returned.
         /// </summary>
         public int Clean(string fileName, string outputPath, MetadataCleaningSettings settings, List<string> removalPatterns, List<string> exclusionPatterns)
         {
@@ -66,6 +66,8 @@ namespace DaltaRo.MetadataCleaners
             {
                 ExifToolHelper.StripAllMetadata(fileName, outputPath);
             }
+            else
+                System.IO.File.Copy(fileName, outputPath, true);
             return 1;
         }
     }
