@@ -29,6 +29,8 @@ namespace DaltaRo.Helpers
                 UseShellExecute = false
             };
             startInfo.ArgumentList.Add("-all=");
+            // A TIFF keeps its first image directory under -all=, so its common tags are deleted by name.
+            startInfo.ArgumentList.Add("-CommonIFD0=");
             startInfo.ArgumentList.Add("-o");
             startInfo.ArgumentList.Add(outputPath);
             startInfo.ArgumentList.Add(fileName);
