@@ -272,9 +272,10 @@ namespace Aspose.Cells.Properties
 
             void Group(string name, string keyword)
             {
-                var group = new Regex(@"(?<=\{\\" + keyword + @" ?)(?:\\[\\{}]|[^\\{}])*(?=\})");
+                // The group may be marked as optional (\*), and it may stand more than once: every one is written.
+                var group = new Regex(@"(?<=\{(?:\\\*)?\\" + keyword + @" ?)(?:\\[\\{}]|[^\\{}])*(?=\})");
                 Property(name, () => group.Match(text) is { Success: true } m ? Regex.Replace(m.Value, @"\\([\\{}])", "$1") : null,
-                    v => text = group.Replace(text, Regex.Replace(v, @"[\\{}]", @"\$0").Replace("$", "$$"), 1));
+                    v => text = group.Replace(text, Regex.Replace(v, @"[\\{}]", @"\$0").Replace("$", "$$")));
             }
             Group("Title", "title");
             Group("Author", "author");
