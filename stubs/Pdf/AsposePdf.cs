@@ -61,12 +61,7 @@ namespace Aspose.Pdf
 
         internal DocumentInfo(PdfReader reader)
         {
-            info = PdfFile.Dictionary(reader.Trailer.Get(PdfName.Info));
-            if (info == null)
-            {
-                info = new PdfDictionary();
-                reader.Trailer.Put(PdfName.Info, info);
-            }
+            info = PdfFile.Info(reader);
         }
 
         public string this[string key]
@@ -339,8 +334,9 @@ namespace Aspose.Pdf
             var stream = Streams()[index - 1];
             var bytes = new MemoryStream();
             jpeg.CopyTo(bytes);
-            var info = new MagickImageInfo(bytes.ToArray());
-            stream.SetData(bytes.ToArray(), false);
+            var data = bytes.ToArray();
+            var info = new MagickImageInfo(data);
+            stream.SetData(data, false);
             stream.Put(PdfName.Filter, PdfName.Dctdecode);
             stream.Remove(PdfName.Decodeparms);
             stream.Put(PdfName.Width, new PdfNumber((int)info.Width));

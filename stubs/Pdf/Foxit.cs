@@ -81,12 +81,7 @@ namespace foxit.pdf
 
         public Metadata(PDFDoc doc)
         {
-            info = PdfFile.Dictionary(doc.Reader.Trailer.Get(PdfName.Info));
-            if (info == null)
-            {
-                info = new PdfDictionary();
-                doc.Reader.Trailer.Put(PdfName.Info, info);
-            }
+            info = PdfFile.Info(doc.Reader);
         }
 
         public bool IsEmpty() => info.Size == 0;

@@ -25,6 +25,20 @@ namespace PdfStandIn
             stamper.Close();
         }
 
+        /// <summary>
+        /// The document's Info dictionary, made when the file has none.
+        /// </summary>
+        public static PdfDictionary Info(PdfReader reader)
+        {
+            var info = Dictionary(reader.Trailer.Get(PdfName.Info));
+            if (info == null)
+            {
+                info = new PdfDictionary();
+                reader.Trailer.Put(PdfName.Info, info);
+            }
+            return info;
+        }
+
         public static PdfDictionary Dictionary(PdfObject obj)
         {
             return PdfReader.GetPdfObject(obj) as PdfDictionary;
