@@ -1,14 +1,19 @@
 // Does the host's part: loads the settings, registers the word lists and the database, builds a document
-// process with one document a file, runs the activity and prints what it left on each document.
+// process with one document a file and the images recorded for it in the database, runs the activity and
+// prints what it left on each document.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using CECommon.Interfaces;
+using Brateria.Metadata.DbContexts;
 using CECommon.Structures;
 using DaltaRo;
 using DaltaRo.Settings;
+using MelbeTor.Structures;
+using Microsoft.EntityFrameworkCore;
 using ValriNorExtraction.Settings;
 
 string removal = null, exclusions = null, database = null;
@@ -71,6 +76,18 @@ foreach (var file in files)
     var document = new WorkflowDocument { DocumentIdExternalInt = process.Documents.Count + 1, UserFileName = Path.GetFileName(file) };
     document.Media.Add(new DocumentMedia { FileName = file, Metadata = new DocumentMetadata() });
     process.Documents.Add(document);
+}
+if (database != null)
+{
+    // The images the host recorded for each document are the ones the activity replaces.
+    var options = new DbContextOptionsBuilder<SqlDbContext>();
+    options.UseSqlServer(settings.Database.ConnectionString);
+    using var context = new SqlDbContext(options.Options);
+    foreach (var document in process.Documents)
+    {
+        document.Media[0].Metadata.Images.AddRange(context.DocumentImages.Where(i => i.DocumentFileId == document.DocumentIdExternalInt)
+            .Select(i => new PdfImageMetadata { PageNumber = i.PageNumber, ImageIndex = i.ImageIndex }));
+    }
 }
 
 IActivity activity = new MetadataCleaner(new SynchronousProgress(m => Console.WriteLine($"[{m.Type}] {m.Text}")), 1, CancellationToken.None);

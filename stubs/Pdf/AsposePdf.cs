@@ -358,15 +358,24 @@ namespace Aspose.Pdf
         public void Save(Stream output) => Save(output, System.Drawing.Imaging.ImageFormat.Png);
 
         /// <summary>
-        /// A JPEG image is written as its own bytes, metadata included; any other image is decoded and encoded in
-        /// the given format.
+        /// A JPEG image is written as its own bytes, metadata included, once the filters before /DCTDecode are
+        /// undone; any other image is decoded and encoded in the given format.
         /// </summary>
         public void Save(Stream output, System.Drawing.Imaging.ImageFormat format)
         {
             var filter = PdfReader.GetPdfObject(stream.Get(PdfName.Filter));
-            if (PdfName.Dctdecode.Equals(filter) || (filter as PdfArray)?.Size == 1 && PdfName.Dctdecode.Equals(((PdfArray)filter)[0]))
+            var filters = filter as PdfArray;
+            if (PdfName.Dctdecode.Equals(filter) || filters?.Size > 0 && PdfName.Dctdecode.Equals(PdfReader.GetPdfObject(filters[filters.Size - 1])))
             {
                 var bytes = PdfReader.GetStreamBytesRaw(stream);
+                if (filters?.Size > 1)
+                {
+                    var before = new PdfArray(filters);
+                    before.Remove(before.Size - 1);
+                    stream.Put(PdfName.Filter, before);
+                    bytes = PdfReader.GetStreamBytes(stream);
+                    stream.Put(PdfName.Filter, filters);
+                }
                 output.Write(bytes, 0, bytes.Length);
                 return;
             }
