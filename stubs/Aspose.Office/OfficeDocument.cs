@@ -181,7 +181,8 @@ namespace Aspose.Cells.Properties
         private void Binary()
         {
             using var input = File.OpenRead(path);
-            var document = new HPSFPropertiesOnlyDocument(new POIFSFileSystem(input));
+            var fileSystem = new POIFSFileSystem(input);
+            var document = new HPSFPropertiesOnlyDocument(fileSystem);
             var summary = document.SummaryInformation;
             var documentSummary = document.DocumentSummaryInformation;
             Property("Title", () => summary?.Title, v => summary.Title = v);
@@ -194,6 +195,10 @@ namespace Aspose.Cells.Properties
             Property("Company", () => documentSummary?.Company, v => documentSummary.Company = v);
             Property("Manager", () => documentSummary?.Manager, v => documentSummary.Manager = v);
             StoredPageCount = (extension == ".ppt" ? documentSummary?.SlideCount : summary?.PageCount) ?? 0;
+            if (StoredPageCount == 0 && extension != ".xls")
+            {
+                StoredPageCount = extension == ".ppt" ? PowerPointSlides(fileSystem) : WordPages(fileSystem);
+            }
 
             var custom = documentSummary?.CustomProperties;
             if (outputPath == null)
@@ -214,6 +219,47 @@ namespace Aspose.Cells.Properties
             }
             using var output = File.Create(outputPath);
             document.Write(output);
+        }
+
+        private static byte[] StreamBytes(POIFSFileSystem fileSystem, string name)
+        {
+            using var stream = fileSystem.CreateDocumentInputStream(name);
+            var bytes = new MemoryStream();
+            stream.CopyTo(bytes);
+            return bytes.ToArray();
+        }
+
+        /// <summary>
+        /// The page count a Word binary keeps in its document properties ([MS-DOC]: the FIB's fcDop and lcbDop
+        /// point at the DOP in the table stream, whose cPg is at offset 46).
+        /// </summary>
+        private static int WordPages(POIFSFileSystem fileSystem)
+        {
+            var fib = StreamBytes(fileSystem, "WordDocument");
+            var table = StreamBytes(fileSystem, (BitConverter.ToUInt16(fib, 0x0A) & 0x0200) != 0 ? "1Table" : "0Table");
+            var dop = BitConverter.ToInt32(fib, 0x192);
+            return BitConverter.ToInt32(fib, 0x196) >= 48 ? BitConverter.ToInt16(table, dop + 46) : 0;
+        }
+
+        /// <summary>
+        /// The slides a PowerPoint binary lists ([MS-PPT]: the SlidePersistAtom records of the slide list, the
+        /// SlideListWithTextContainer of instance 0, in the last DocumentContainer of the PowerPoint Document stream).
+        /// </summary>
+        private static int PowerPointSlides(POIFSFileSystem fileSystem)
+        {
+            var data = StreamBytes(fileSystem, "PowerPoint Document");
+
+            IEnumerable<(int Type, int Instance, int Start, int End)> Records(int start, int end)
+            {
+                for (var offset = start; offset + 8 <= end; offset += 8 + BitConverter.ToInt32(data, offset + 4))
+                {
+                    yield return (BitConverter.ToUInt16(data, offset + 2), BitConverter.ToUInt16(data, offset) >> 4, offset + 8, offset + 8 + BitConverter.ToInt32(data, offset + 4));
+                }
+            }
+            return Records(0, data.Length).Where(r => r.Type == 0x03E8)
+                .Select(document => Records(document.Start, document.End).Where(r => r.Type == 0x0FF0 && r.Instance == 0)
+                    .Sum(list => Records(list.Start, list.End).Count(r => r.Type == 0x03F3)))
+                .LastOrDefault();
         }
 
         private void OpenDocument()
@@ -253,6 +299,12 @@ namespace Aspose.Cells.Properties
                 }
             });
             StoredPageCount = (int?)root.Element(meta + "document-statistic")?.Attribute(meta + "page-count") ?? 0;
+            if (StoredPageCount == 0 && extension == ".odp" && zip.GetEntry("content.xml") is { } content)
+            {
+                // A presentation stores no page count: its slides are the draw:page elements of its content.
+                using var stream = content.Open();
+                StoredPageCount = XDocument.Load(stream).Descendants((XNamespace)"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0" + "page").Count();
+            }
 
             var custom = root.Elements(meta + "user-defined");
             if (outputPath == null)
@@ -287,7 +339,9 @@ namespace Aspose.Cells.Properties
             Group("Company", "company");
             Group("Manager", "manager");
             var pages = Regex.Match(text, @"\\nofpages(\d+)");
-            StoredPageCount = pages.Success ? int.Parse(pages.Groups[1].Value) : 0;
+            // Without \nofpages, the pages are the page breaks plus one: \page in the text, or \pagebb on the paragraph
+            // after the break.
+            StoredPageCount = pages.Success ? int.Parse(pages.Groups[1].Value) : Regex.Matches(text, @"\\page(?:bb)?(?![a-z\d])").Count + 1;
 
             var custom = new Regex(@"\{\\propname (?<name>[^}]*)\}\\proptype\d+\{\\staticval ?(?<value>[^}]*)\}");
             if (outputPath == null)
