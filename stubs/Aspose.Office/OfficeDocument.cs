@@ -1,9 +1,10 @@
 // Stand-in shared by the Aspose.Cells, Aspose.Words and Aspose.Slides stand-ins (Aspose's office libraries need a
 // paid licence and are not served): one small reader and writer of a document's built-in and custom properties and
-// of the page or slide count the file stores. Office Open XML (core, extended and custom properties parts) and the
-// older binary formats (summary and document summary property sets) go through NPOI; OpenDocument files through
-// their meta.xml; RTF through its \info group and user properties; CSV has no properties and is written back as it
-// was. Only properties whose value was changed are written; everything else in the file is written back unchanged.
+// of the page or slide count the file stores, or where it stores none, the count taken from the document itself.
+// Office Open XML (core, extended and custom properties parts) and the older binary formats (summary and document
+// summary property sets) go through NPOI; OpenDocument files through their meta.xml; RTF through its \info group
+// and user properties; CSV has no properties and is written back as it was. Only properties whose value was changed
+// are written; everything else in the file is written back unchanged.
 using System;
 using System.Collections;
 using System.Collections.Generic;
