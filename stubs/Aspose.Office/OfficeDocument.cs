@@ -165,11 +165,11 @@ namespace Aspose.Cells.Properties
             Property("Comments", () => core.Description, v => core.Description = v);
             Property("Company", () => extended.Company, v => extended.Company = v);
             Property("Manager", () => extended.Manager, v => extended.Manager = v);
-            StoredPageCount = extension == ".pptx" ? extended.Slides : extended.Pages;
 
             var custom = properties.CustomProperties.GetUnderlyingProperties().GetPropertyList();
             if (outputPath == null)
             {
+                StoredPageCount = extension == ".pptx" ? extended.Slides : extended.Pages;
                 CustomDocumentProperties.Items.AddRange(custom.Select(p => new DocumentProperty(p.name, p.Item)));
                 return;
             }
@@ -195,15 +195,15 @@ namespace Aspose.Cells.Properties
             Property("Category", () => documentSummary?.Category, v => documentSummary.Category = v);
             Property("Company", () => documentSummary?.Company, v => documentSummary.Company = v);
             Property("Manager", () => documentSummary?.Manager, v => documentSummary.Manager = v);
-            StoredPageCount = (extension == ".ppt" ? documentSummary?.SlideCount : summary?.PageCount) ?? 0;
-            if (StoredPageCount == 0 && extension != ".xls")
-            {
-                StoredPageCount = extension == ".ppt" ? PowerPointSlides(fileSystem) : WordPages(fileSystem);
-            }
 
             var custom = documentSummary?.CustomProperties;
             if (outputPath == null)
             {
+                StoredPageCount = (extension == ".ppt" ? documentSummary?.SlideCount : summary?.PageCount) ?? 0;
+                if (StoredPageCount == 0 && extension != ".xls")
+                {
+                    StoredPageCount = extension == ".ppt" ? PowerPointSlides(fileSystem) : WordPages(fileSystem);
+                }
                 foreach (string name in custom?.NameSet() ?? new List<string>())
                 {
                     CustomDocumentProperties.Items.Add(new DocumentProperty(name, custom[name]));
@@ -299,17 +299,17 @@ namespace Aspose.Cells.Properties
                     root.Add(new XElement(meta + "keyword", v));
                 }
             });
-            StoredPageCount = (int?)root.Element(meta + "document-statistic")?.Attribute(meta + "page-count") ?? 0;
-            if (StoredPageCount == 0 && extension == ".odp" && zip.GetEntry("content.xml") is { } content)
-            {
-                // A presentation stores no page count: its slides are the draw:page elements of its content.
-                using var stream = content.Open();
-                StoredPageCount = XDocument.Load(stream).Descendants((XNamespace)"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0" + "page").Count();
-            }
 
             var custom = root.Elements(meta + "user-defined");
             if (outputPath == null)
             {
+                StoredPageCount = (int?)root.Element(meta + "document-statistic")?.Attribute(meta + "page-count") ?? 0;
+                if (StoredPageCount == 0 && extension == ".odp" && zip.GetEntry("content.xml") is { } content)
+                {
+                    // A presentation stores no page count: its slides are the draw:page elements of its content.
+                    using var stream = content.Open();
+                    StoredPageCount = XDocument.Load(stream).Descendants((XNamespace)"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0" + "page").Count();
+                }
                 CustomDocumentProperties.Items.AddRange(custom.Select(p => new DocumentProperty((string)p.Attribute(meta + "name"), p.Value)));
                 return;
             }
@@ -339,14 +339,14 @@ namespace Aspose.Cells.Properties
             Group("Category", "category");
             Group("Company", "company");
             Group("Manager", "manager");
-            var pages = Regex.Match(text, @"\\nofpages(\d+)");
-            // Without \nofpages, the pages are the page breaks plus one: \page in the text, or \pagebb on the paragraph
-            // after the break.
-            StoredPageCount = pages.Success ? int.Parse(pages.Groups[1].Value) : Regex.Matches(text, @"\\page(?:bb)?(?![a-z\d])").Count + 1;
 
             var custom = new Regex(@"\{\\propname (?<name>[^}]*)\}\\proptype\d+\{\\staticval ?(?<value>[^}]*)\}");
             if (outputPath == null)
             {
+                var pages = Regex.Match(text, @"\\nofpages(\d+)");
+                // Without \nofpages, the pages are the page breaks plus one: \page in the text, or \pagebb on the paragraph
+                // after the break.
+                StoredPageCount = pages.Success ? int.Parse(pages.Groups[1].Value) : Regex.Matches(text, @"\\page(?:bb)?(?![a-z\d])").Count + 1;
                 CustomDocumentProperties.Items.AddRange(custom.Matches(text).Select(m => new DocumentProperty(m.Groups["name"].Value, m.Groups["value"].Value)));
                 return;
             }
