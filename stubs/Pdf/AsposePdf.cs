@@ -246,7 +246,7 @@ namespace Aspose.Pdf
             var dictionary = reader.GetPageN(number);
             Number = number;
             Annotations = new AnnotationCollection(reader, dictionary);
-            Resources = new Resources(reader, dictionary);
+            Resources = new Resources(dictionary);
         }
 
         public int Number { get; }
@@ -291,9 +291,9 @@ namespace Aspose.Pdf
 
     public class Resources
     {
-        internal Resources(PdfReader reader, PdfDictionary page)
+        internal Resources(PdfDictionary page)
         {
-            Images = new XImageCollection(reader, page);
+            Images = new XImageCollection(page);
         }
 
         public XImageCollection Images { get; }
@@ -301,12 +301,10 @@ namespace Aspose.Pdf
 
     public class XImageCollection
     {
-        private readonly PdfReader reader;
         private readonly PdfDictionary page;
 
-        internal XImageCollection(PdfReader reader, PdfDictionary page)
+        internal XImageCollection(PdfDictionary page)
         {
-            this.reader = reader;
             this.page = page;
         }
 
