@@ -34,9 +34,9 @@ namespace DaltaRo.MetadataCleaners
                 foreach (DocumentProperty metadataEntry in customProperties)
                 {
                     // Only string values are checked, and a property is removed only when cleaning
-                    // emptied it completely.
+                    // emptied it completely; an empty value is kept.
                     var val = metadataEntry.Value as string;
-                    if (val != null && String.IsNullOrEmpty(Clean(metadataEntry.Name, val, CleaningConditions.CleanConditionallyByRegex)))
+                    if (!String.IsNullOrEmpty(val) && String.IsNullOrEmpty(Clean(metadataEntry.Name, val, CleaningConditions.CleanConditionallyByRegex)))
                     {
                         keysToLoop.Add(metadataEntry.Name);
                     }
