@@ -77,22 +77,21 @@ foreach (var file in files)
     document.Media.Add(new DocumentMedia { FileName = file, Metadata = new DocumentMetadata() });
     process.Documents.Add(document);
 }
-if (database != null)
-{
-    // The images the host recorded for each document are the ones the activity replaces.
-    var options = new DbContextOptionsBuilder<SqlDbContext>();
-    options.UseSqlServer(settings.Database.ConnectionString);
-    using var context = new SqlDbContext(options.Options);
-    foreach (var document in process.Documents)
-    {
-        document.Media[0].Metadata.Images.AddRange(context.DocumentImages.Where(i => i.DocumentFileId == document.DocumentIdExternalInt)
-            .Select(i => new PdfImageMetadata { PageNumber = i.PageNumber, ImageIndex = i.ImageIndex }));
-    }
-}
-
 IActivity activity = new MetadataCleaner(new SynchronousProgress(m => Console.WriteLine($"[{m.Type}] {m.Text}")), 1, CancellationToken.None);
 try
 {
+    if (database != null)
+    {
+        // The images the host recorded for each document are the ones the activity replaces.
+        var options = new DbContextOptionsBuilder<SqlDbContext>();
+        options.UseSqlServer(settings.Database.ConnectionString);
+        using var context = new SqlDbContext(options.Options);
+        foreach (var document in process.Documents)
+        {
+            document.Media[0].Metadata.Images.AddRange(context.DocumentImages.Where(i => i.DocumentFileId == document.DocumentIdExternalInt)
+                .Select(i => new PdfImageMetadata { PageNumber = i.PageNumber, ImageIndex = i.ImageIndex }));
+        }
+    }
     activity.Execute(process, settings, null);
 }
 catch (Exception ex)
