@@ -170,6 +170,11 @@ namespace Aspose.Cells.Properties
             if (outputPath == null)
             {
                 StoredPageCount = extension == ".pptx" ? extended.Slides : extended.Pages;
+                if (StoredPageCount == 0 && extension == ".pptx")
+                {
+                    // A presentation that stores no slide count: its slides are its parts of the slide content type.
+                    StoredPageCount = package.GetPartsByContentType("application/vnd.openxmlformats-officedocument.presentationml.slide+xml").Count;
+                }
                 CustomDocumentProperties.Items.AddRange(custom.Select(p => new DocumentProperty(p.name, p.Item)));
                 return;
             }
