@@ -27,7 +27,7 @@ namespace DaltaRo.Tests
             {
                 command.ExecuteNonQuery();
             }
-            for (int id = 1; id <= 4; id++)
+            for (int id = 1; id <= 5; id++)
             {
                 using var command = new SqliteCommand("INSERT INTO DocumentFiles (Id) VALUES ($id)", connection);
                 command.Parameters.AddWithValue("$id", id);
@@ -43,18 +43,21 @@ namespace DaltaRo.Tests
             File.WriteAllText(unsupported, "note");
             var pdf = Host.Document(TestFiles.Pdf(folder), 1);
             pdf.Media[0].Metadata.Images.Add(new PdfImageMetadata { PageNumber = 1, ImageIndex = 1 });
+            var withoutMetadata = Host.Document(TestFiles.Xlsx(folder), 5);
+            withoutMetadata.Media[0].Metadata = null;
             var database = new RelationalDatabase { ConnectionString = "Data Source=" + databasePath };
             DatabasesCollection.AddItemGlobal(database, true);
             var settings = Host.Settings();
             settings.Database = database;
             settings.IsExportToDatabase = true;
 
-            Host.Run(settings, true, pdf, Host.Document(TestFiles.Docx(folder), 2), Host.Document(unsupported, 3));
+            Host.Run(settings, true, pdf, Host.Document(TestFiles.Docx(folder), 2), Host.Document(unsupported, 3), withoutMetadata);
 
             Assert.Equal("1|1|1|" + pdf.Media[0].Metadata.HashOut, Scalar(connection, "SELECT Status || '|' || IsMetadataCleaned || '|' || IsImagesCleaned || '|' || HashOut FROM DocumentFiles WHERE Id = 1"));
             Assert.Equal(1L, Scalar(connection, "SELECT Status FROM DocumentFiles WHERE Id = 2 AND IsMetadataCleaned = 1 AND RemovedFields LIKE '%Author%' AND HashOut IS NOT NULL"));
             Assert.Equal("2|0|Unsupported file type: .txt", Scalar(connection, "SELECT Status || '|' || IsMetadataCleaned || '|' || MetadataCleanedNote FROM DocumentFiles WHERE Id = 3"));
             Assert.Equal("0|0|", Scalar(connection, "SELECT Status || '|' || IsMetadataCleaned || '|' || IFNULL(HashOut, '') FROM DocumentFiles WHERE Id = 4"));
+            Assert.Equal(1L, Scalar(connection, "SELECT Status FROM DocumentFiles WHERE Id = 5 AND IsImagesCleaned = 0"));
             Assert.Equal("1,0", Scalar(connection, "SELECT GROUP_CONCAT(IsReplaced) FROM (SELECT IsReplaced FROM DocumentImages ORDER BY PageNumber)"));
         }
     }

@@ -220,9 +220,9 @@ namespace DaltaRo
                     {
                         file.Status = DocumentStatus.Complete;
                         file.IsMetadataCleaned = true;
-                        file.IsImagesCleaned = meta.Images.Any(p=> p.IsReplaced);
+                        file.IsImagesCleaned = meta?.Images.Any(p=> p.IsReplaced) ?? false;
                         file.MetadataCleanedNote = "";
-                        file.RemovedFields = string.Join("; ", meta.RemovedFields.Distinct());
+                        file.RemovedFields = string.Join("; ", meta?.RemovedFields.Distinct() ?? Enumerable.Empty<string>());
                     }
 
                     // We also need to store the hash-out
