@@ -46,6 +46,7 @@ namespace DaltaRo.Tests
             var settings = Host.Settings(MetadataCleaningTypes.PartialCleaning, CleaningConditions.DoNotClean, false);
             settings.IsCleanAuthor = CleaningConditions.CleanConditionallyByRegex;
             settings.IsCleanSubject = CleaningConditions.CleanConditionallyByRegex;
+            settings.IsCleanTitle = CleaningConditions.CleanConditionallyByRegex;
             settings.RemovalDictionary = Host.WordList(folder, "removal.txt", "jane", "doe");
             settings.ExclusionsDictionary = Host.WordList(folder, "exclusions.txt", "^Doe$");
 
@@ -55,6 +56,8 @@ namespace DaltaRo.Tests
             Assert.Equal("Doe", Info(reader, "Author"));
             Assert.Equal("Doe plans", Info(reader, "Subject"));
             Assert.Equal("budget", Info(reader, "Keywords"));
+            Assert.Equal("Quarterly report", Info(reader, "Title"));
+            Assert.DoesNotContain("Jane", Encoding.UTF8.GetString(reader.Metadata));
             Assert.Contains("Author", document.Media[0].Metadata.RemovedFields);
             Assert.Contains("Subject", document.Media[0].Metadata.RemovedFields);
         }

@@ -33,8 +33,8 @@ namespace DaltaRo.Tests
         }
 
         /// <summary>
-        /// Two pages; Info with Author, Subject, Keywords, Company and a custom key; an XMP packet with a
-        /// custom property; on page 1 a JPEG with EXIF, a mailto link whose action is an object of its own, a text note naming the address and a file attachment; and
+        /// Two pages; Info with Title, Author, Subject, Keywords, Company and a custom key; an XMP packet with a
+        /// title and a custom property; on page 1 a JPEG with EXIF, a mailto link whose action is an object of its own, a text note naming the address and a file attachment; and
         /// an embedded file.
         /// </summary>
         public static string Pdf(string folder)
@@ -47,8 +47,9 @@ namespace DaltaRo.Tests
                 writer.XmpMetadata = Encoding.UTF8.GetBytes(
                     "<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?><x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">" +
                     "<rdf:Description rdf:about=\"\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" xmlns:acme=\"http://acme.example/ns/\">" +
-                    "<dc:title><rdf:Alt><rdf:li xml:lang=\"x-default\">Quarterly report</rdf:li></rdf:Alt></dc:title><xmp:CreateDate>2024-01-02T03:04:05Z</xmp:CreateDate><acme:Client>Secret Client</acme:Client>" +
+                    "<dc:title><rdf:Alt><rdf:li xml:lang=\"x-default\">Quarterly report for Jane</rdf:li></rdf:Alt></dc:title><xmp:CreateDate>2024-01-02T03:04:05Z</xmp:CreateDate><acme:Client>Secret Client</acme:Client>" +
                     "</rdf:Description></rdf:RDF></x:xmpmeta><?xpacket end=\"w\"?>");
+                document.AddTitle("Quarterly report");
                 document.AddAuthor("Jane Doe");
                 document.AddSubject("Jane Doe plans");
                 document.AddKeywords("budget");

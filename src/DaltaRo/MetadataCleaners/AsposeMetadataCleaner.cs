@@ -404,10 +404,9 @@ namespace DaltaRo.MetadataCleaners
             }
             else
             {
-                // When the title is unchanged by cleaning, Info.Title is replaced with the XMP
-                // dc:title, or with an empty string if XMP has none. The original Info title is
-                // not carried over.
-                pdfDocument.Info.Title = dcTitle?.ToString() ?? "";
+                // When the title is unchanged by cleaning, the Info title is kept, and a missing
+                // one is written as an empty string.
+                pdfDocument.Info.Title = infoTitle ?? "";
             }
             pdfDocument.Info.CreationDate = infoCreationDate;
             pdfDocument.Info.ModDate = infoModDate;
@@ -563,8 +562,8 @@ namespace DaltaRo.MetadataCleaners
                 pdfDocument.Metadata["xmp:ModifyDate"] = (XmpValue)infoModDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
             }
 
-            // A CleanAlways title setting must not have its original dc:title restored.
-            if (dcTitle != null && settings.IsCleanTitle != CleaningConditions.CleanAlways)
+            // The original dc:title is restored only when cleaning left it unchanged.
+            if (dcTitle != null && cleanedTitle == dcTitle.ToString())
             {
                 pdfDocument.Metadata["dc:title"] = dcTitle;
             }
