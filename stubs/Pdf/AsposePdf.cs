@@ -86,12 +86,13 @@ namespace Aspose.Pdf
         public string Producer { get => this["Producer"]; set => this["Producer"] = value; }
 
         /// <summary>
-        /// Throws when the entry is missing.
+        /// Read as local time; throws when the entry is missing.
         /// </summary>
         public DateTime CreationDate { get => GetDate("CreationDate"); set => info.Put(PdfName.Creationdate, new PdfDate(value)); }
         public DateTime ModDate { get => GetDate("ModDate"); set => info.Put(PdfName.Moddate, new PdfDate(value)); }
 
-        private DateTime GetDate(string key) => PdfDate.Decode(this[key] ?? throw new InvalidOperationException(key + " is not set"));
+        // PdfDate.Decode gives the UTC clock time marked as local.
+        private DateTime GetDate(string key) => DateTime.SpecifyKind(PdfDate.Decode(this[key] ?? throw new InvalidOperationException(key + " is not set")), DateTimeKind.Utc).ToLocalTime();
 
         public void Remove(string key) => info.Remove(new PdfName(key));
 

@@ -549,9 +549,9 @@ namespace DaltaRo.MetadataCleaners
             }
             else
             {
-                // When XMP had no date, the Info date is written in the "yyyy-MM-ddTHH:mm:ssZ"
-                // pattern. The trailing Z is a literal character, not a UTC conversion.
-                pdfDocument.Metadata["xmp:CreateDate"] = (XmpValue)infoCreationDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                // When XMP had no date, the Info date is converted to UTC and written in the
+                // "yyyy-MM-ddTHH:mm:ssZ" pattern.
+                pdfDocument.Metadata["xmp:CreateDate"] = (XmpValue)infoCreationDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
             }
             if (xmpModifyDate != null)
             {
@@ -559,7 +559,7 @@ namespace DaltaRo.MetadataCleaners
             }
             else
             {
-                pdfDocument.Metadata["xmp:ModifyDate"] = (XmpValue)infoModDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                pdfDocument.Metadata["xmp:ModifyDate"] = (XmpValue)infoModDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
             }
 
             // The original dc:title is restored only when cleaning left it unchanged.
@@ -652,7 +652,7 @@ namespace DaltaRo.MetadataCleaners
             }
             else
             {
-                pdfDocument.Metadata["xmp:CreateDate"] = (XmpValue)infoCreationDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                pdfDocument.Metadata["xmp:CreateDate"] = (XmpValue)infoCreationDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
             }
             if (xmpModifyDate != null)
             {
@@ -660,7 +660,7 @@ namespace DaltaRo.MetadataCleaners
             }
             else
             {
-                pdfDocument.Metadata["xmp:ModifyDate"] = (XmpValue)infoModDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                pdfDocument.Metadata["xmp:ModifyDate"] = (XmpValue)infoModDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
             }
             if (dcTitle != null)
             {
