@@ -472,8 +472,8 @@ namespace DaltaRo.MetadataCleaners
 
             // Standard XMP properties to keep
             var pdfaidConformance = pdfDocument.Metadata["pdfaid:conformance"];
-            var pdfuaupPart = pdfDocument.Metadata["pdfuaid:part"];
-            var pdfaupPart = pdfDocument.Metadata["pdfaid:part"];
+            var pdfuaidPart = pdfDocument.Metadata["pdfuaid:part"];
+            var pdfaidPart = pdfDocument.Metadata["pdfaid:part"];
             var listToKeep = new List<string>
             {
                 "language",
@@ -504,20 +504,20 @@ namespace DaltaRo.MetadataCleaners
                 listToKeep.Add("dc:title");
             }
 
-            var dccreator = PropertyCleaner.CleanProperty("dc:creator", pdfDocument.Metadata["dc:creator"]?.ToString(), settings.IsCleanCreator, removalPatterns, exclusionPatterns, log);
-            if (dccreator == pdfDocument.Metadata["dc:creator"]?.ToString())
+            var cleanedCreator = PropertyCleaner.CleanProperty("dc:creator", pdfDocument.Metadata["dc:creator"]?.ToString(), settings.IsCleanCreator, removalPatterns, exclusionPatterns, log);
+            if (cleanedCreator == pdfDocument.Metadata["dc:creator"]?.ToString())
             {
                 listToKeep.Add("dc:creator");
             }
 
-            var dcdescription = PropertyCleaner.CleanProperty("dc:description", pdfDocument.Metadata["dc:description"]?.ToString(), settings.IsCleanDescription, removalPatterns, exclusionPatterns, log);
-            if (dcdescription == pdfDocument.Metadata["dc:description"]?.ToString())
+            var cleanedDescription = PropertyCleaner.CleanProperty("dc:description", pdfDocument.Metadata["dc:description"]?.ToString(), settings.IsCleanDescription, removalPatterns, exclusionPatterns, log);
+            if (cleanedDescription == pdfDocument.Metadata["dc:description"]?.ToString())
             {
                 listToKeep.Add("dc:description");
             }
 
-            var dcsubject = PropertyCleaner.CleanProperty("dc:subject", pdfDocument.Metadata["dc:subject"]?.ToString(), settings.IsCleanSubject, removalPatterns, exclusionPatterns, log);
-            if (dcsubject == pdfDocument.Metadata["dc:subject"]?.ToString())
+            var cleanedSubject = PropertyCleaner.CleanProperty("dc:subject", pdfDocument.Metadata["dc:subject"]?.ToString(), settings.IsCleanSubject, removalPatterns, exclusionPatterns, log);
+            if (cleanedSubject == pdfDocument.Metadata["dc:subject"]?.ToString())
             {
                 listToKeep.Add("dc:subject");
             }
@@ -579,13 +579,13 @@ namespace DaltaRo.MetadataCleaners
             {
                 pdfDocument.Metadata["pdfaid:conformance"] = pdfaidConformance;
             }
-            if (pdfaupPart != null)
+            if (pdfaidPart != null)
             {
-                pdfDocument.Metadata["pdfaid:part"] = pdfaupPart;
+                pdfDocument.Metadata["pdfaid:part"] = pdfaidPart;
             }
-            if (pdfuaupPart != null)
+            if (pdfuaidPart != null)
             {
-                pdfDocument.Metadata["pdfuaid:part"] = pdfuaupPart;
+                pdfDocument.Metadata["pdfuaid:part"] = pdfuaidPart;
             }
         }
 
@@ -638,8 +638,8 @@ namespace DaltaRo.MetadataCleaners
 
             // Standard XMP properties to keep
             var pdfaidConformance = pdfDocument.Metadata["pdfaid:conformance"];
-            var pdfuaupPart = pdfDocument.Metadata["pdfuaid:part"];
-            var pdfaupPart = pdfDocument.Metadata["pdfaid:part"];
+            var pdfuaidPart = pdfDocument.Metadata["pdfuaid:part"];
+            var pdfaidPart = pdfDocument.Metadata["pdfaid:part"];
 
 
             // Remove all XMP metadata
@@ -678,13 +678,13 @@ namespace DaltaRo.MetadataCleaners
             {
                 pdfDocument.Metadata["pdfaid:conformance"] = pdfaidConformance;
             }
-            if (pdfaupPart != null)
+            if (pdfaidPart != null)
             {
-                pdfDocument.Metadata["pdfaid:part"] = pdfaupPart;
+                pdfDocument.Metadata["pdfaid:part"] = pdfaidPart;
             }
-            if (pdfuaupPart != null)
+            if (pdfuaidPart != null)
             {
-                pdfDocument.Metadata["pdfuaid:part"] = pdfuaupPart;
+                pdfDocument.Metadata["pdfuaid:part"] = pdfuaidPart;
             }
 
             // Remove all Info metadata apart from CreationDate / ModDate / Title

@@ -85,7 +85,7 @@ namespace DaltaRo.MetadataCleaners
                         CustomDocumentPropertyCollection customProperties = workbook.CustomDocumentProperties;
                         // Names are collected first and removed after the loop because removing
                         // while enumerating the collection would invalidate the enumerator.
-                        var keysToLoop = new List<string>();
+                        var keysToRemove = new List<string>();
                         foreach (DocumentProperty metadataEntry in customProperties)
                         {
                             // Only string-valued custom properties are checked. Dates, numbers and
@@ -98,11 +98,11 @@ namespace DaltaRo.MetadataCleaners
                                 // A partly cleaned value is not written back.
                                 if (cleanedString != val && String.IsNullOrEmpty(cleanedString))
                                 {
-                                    keysToLoop.Add(metadataEntry.Name);
+                                    keysToRemove.Add(metadataEntry.Name);
                                 }
                             }
                         }
-                        foreach (var key in keysToLoop)
+                        foreach (var key in keysToRemove)
                         {
                             customProperties.Remove(key);
                         }
