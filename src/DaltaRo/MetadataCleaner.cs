@@ -370,7 +370,7 @@ namespace DaltaRo
 
                 // FileName switches to the cleaned copy only after a cleaner returns without
                 // throwing.
-                doc.Media[0].FileName = fileName + "_ano" + Path.GetExtension(fileName);
+                doc.Media[0].FileName = newFileName;
 
                 progress.Report(new CECommon.Structures.ProgressMessage("Finished cleaning metadata : " + doc.Media[0].FileName, processId, ProgressTypes.Inform));
             }

@@ -34,7 +34,6 @@ namespace DaltaRo.MetadataCleaners
         /// </summary>
         public (int PageCount, ConcurrentBag<string> RemovedFieldsBag, string outputFilename) Clean(string inputPdfPath, string outputFile, string userFileName, bool isCleanPartial, MetadataCleaningSettings settings, List<string> removalPatterns, List<string> exclusionPatterns, List<PdfImageMetadata> imagesToRemove = null)
         {
-            var outputFilename = outputFile;
             var log = new ConcurrentBag<string>();
             try
             {
@@ -136,7 +135,7 @@ namespace DaltaRo.MetadataCleaners
                     pdfDocument.Save(outputFile);
 
 
-                    return (0, log, outputFilename);
+                    return (0, log, outputFile);
                 }
             }
             catch (Exception ex)
@@ -176,16 +175,14 @@ namespace DaltaRo.MetadataCleaners
         /// </summary>
         private void CleanImageMetadata(Aspose.Pdf.Page page, List<PdfImageMetadata> imagesToRemove = null)
         {
-            var pdfPage = page;
-
-            var xImages = pdfPage.Resources.Images;
+            var xImages = page.Resources.Images;
             // XImageCollection is 1-based. ImageIndex in PdfImageMetadata is compared against this
             // same 1-based index.
             for (var i = 1; i <= xImages.Count; i++)
             {
                 var xImage = xImages[i]; // Get the image by index
 
-                var imageMetadata = (PdfImageMetadata)null;
+                PdfImageMetadata imageMetadata = null;
                 var removeMetadata = false;
 
                 if (imagesToRemove == null)
@@ -530,7 +527,7 @@ namespace DaltaRo.MetadataCleaners
                 // listToKeep at this point has no effect on the list already computed.
                 if (key.Contains("language", StringComparison.OrdinalIgnoreCase))
                 {
-                    listToKeep.Add($"{key}");
+                    listToKeep.Add(key);
                 }
                 else
                 {

@@ -112,7 +112,7 @@ namespace DaltaRo.MetadataCleaners
                         // Names are logged before Clear() because they are gone afterwards.
                         foreach (DocumentProperty metadataEntry in workbook.CustomDocumentProperties)
                         {
-                            log.Add($"{metadataEntry.Name}");
+                            log.Add(metadataEntry.Name);
                         }
                         workbook.CustomDocumentProperties.Clear();
                     }

@@ -117,7 +117,7 @@ namespace DaltaRo.Settings
                 {
                     // Only the id is kept, not the object, so the dictionary is resolved again
                     // from DatabasesCollection on every read.
-                    removalDictionaryId = (value as BaseDataset).Id;
+                    removalDictionaryId = value.Id;
                 }
             } 
         }
@@ -161,7 +161,7 @@ namespace DaltaRo.Settings
                 }
                 else
                 {
-                    exclusionsDictionaryId = (value as BaseDataset).Id;
+                    exclusionsDictionaryId = value.Id;
                 }
             }
         }
@@ -204,7 +204,7 @@ namespace DaltaRo.Settings
                 }
                 else
                 {
-                    databaseId = (value as BaseDataset).Id;
+                    databaseId = value.Id;
                 }
             }
         }
