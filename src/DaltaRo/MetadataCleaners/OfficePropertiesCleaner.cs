@@ -30,7 +30,7 @@ namespace DaltaRo.MetadataCleaners
 
             if (settings.IsCleanCustomProperties == CleaningConditions.CleanConditionallyByRegex)
             {
-                var keysToLoop = new List<string>();
+                var keysToRemove = new List<string>();
                 foreach (DocumentProperty metadataEntry in customProperties)
                 {
                     // Only string values are checked, and a property is removed only when cleaning
@@ -38,10 +38,10 @@ namespace DaltaRo.MetadataCleaners
                     var val = metadataEntry.Value as string;
                     if (!String.IsNullOrEmpty(val) && String.IsNullOrEmpty(Clean(metadataEntry.Name, val, CleaningConditions.CleanConditionallyByRegex)))
                     {
-                        keysToLoop.Add(metadataEntry.Name);
+                        keysToRemove.Add(metadataEntry.Name);
                     }
                 }
-                foreach (var key in keysToLoop)
+                foreach (var key in keysToRemove)
                 {
                     customProperties.Remove(key);
                 }
@@ -50,7 +50,7 @@ namespace DaltaRo.MetadataCleaners
             {
                 foreach (DocumentProperty metadataEntry in customProperties)
                 {
-                    log.Add($"{metadataEntry.Name}");
+                    log.Add(metadataEntry.Name);
                 }
                 customProperties.Clear();
             }
